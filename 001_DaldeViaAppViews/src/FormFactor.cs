@@ -1,0 +1,8 @@
+namespace DaldeVia.App.Views;
+
+public enum FormFactor
+{
+    Compact,
+    Medium,
+    Expanded,
+}
