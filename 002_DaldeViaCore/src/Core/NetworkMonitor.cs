@@ -54,7 +54,7 @@ public sealed class NetworkMonitor : IDisposable
         Connectivity next;
         if (local is null or
             NetworkConnectivityLevel.None or
-            NetworkConnectivityLevel.LocallyConnected)
+            NetworkConnectivityLevel.LocalAccess)
         {
             next = Connectivity.Offline;
         }

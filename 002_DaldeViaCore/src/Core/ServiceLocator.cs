@@ -150,6 +150,3 @@ public static class ServiceLocator
         };
     }
 }
-
-/// <summary>Coarse connectivity classification used by NetworkMonitor.</summary>
-public enum Connectivity { Offline, NoInternet, Online }

@@ -26,10 +26,10 @@ public interface ITunnelController
     Task StopAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Cumulative (rxBytes, txBytes) since the current tunnel started, or null if
+    /// Cumulative (sent, received) bytes since the current tunnel started, or null if
     /// this controller doesn't expose stats.
     /// </summary>
-    (long RxBytes, long TxBytes)? StatisticsSnapshot();
+    (long Sent, long Received)? StatisticsSnapshot();
 
     /// <summary>
     /// True when the tunnel reports itself as up and healthy.

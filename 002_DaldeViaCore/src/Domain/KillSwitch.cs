@@ -50,7 +50,8 @@ public static class KillSwitch
         Environment.GetFolderPath(Environment.SpecialFolder.System),
         "WindowsPowerShell", "v1.0", "powershell.exe");
 
-    private static async Task RunAsync(string script)
+    // Also drives the system IKEv2 client (Ikev2TunnelController). Returns the exit code, -1 when it did not run.
+    internal static async Task<int> RunAsync(string script, string tag = "KillSwitch")
     {
         try
         {
@@ -66,7 +67,7 @@ public static class KillSwitch
                 RedirectStandardError = true,
             };
             using var p = Process.Start(psi);
-            if (p is null) { ApexLog.E("KillSwitch", "could not start powershell"); return; }
+            if (p is null) { ApexLog.E(tag, "could not start powershell"); return -1; }
 
             // Bounded wait for the process to exit.
             Task<string> stdoutTask = p.StandardOutput.ReadToEndAsync();
@@ -76,8 +77,8 @@ public static class KillSwitch
             catch (OperationCanceledException)
             {
                 try { p.Kill(entireProcessTree: true); } catch { }
-                ApexLog.E("KillSwitch", $"powershell timed out after {TimeoutMs}ms");
-                return;
+                ApexLog.E(tag, $"powershell timed out after {TimeoutMs}ms");
+                return -1;
             }
             string stdout = await stdoutTask.ConfigureAwait(false);
             string stderr = await stderrTask.ConfigureAwait(false);
@@ -85,9 +86,10 @@ public static class KillSwitch
             {
                 // Surface stderr/stdout in the log.
                 string detail = (stderr.Trim() + " " + stdout.Trim()).Trim();
-                ApexLog.W("KillSwitch", $"powershell exit {p.ExitCode}: {detail}");
+                ApexLog.W(tag, $"powershell exit {p.ExitCode}: {detail}");
             }
+            return p.ExitCode;
         }
-        catch (Exception ex) { ApexLog.E("KillSwitch", "firewall command failed", ex); }
+        catch (Exception ex) { ApexLog.E(tag, "firewall command failed", ex); return -1; }
     }
 }

@@ -144,7 +144,7 @@ public sealed class RootViewModel : BaseViewModel
 
     public void GoToEmailAuth()
     {
-        if (Destination is RootDestination.Intro or RootDestination.Auth)
+        if (Destination is RootDestination.Intro)
             Destination = RootDestination.EmailAuth;
     }
 

@@ -32,19 +32,20 @@ public sealed class BootstrapRepository
         _settingsRepo = settingsRepo;
     }
 
-    public Task<BootstrapResponse> LoadAsync(bool streamingOnly = false, bool force = false)
+    // A session probe bypasses the cache like force, so a dead token surfaces as a 401.
+    public Task<BootstrapResponse> LoadAsync(bool streaming = false, bool force = false, bool probeSession = false)
         => _cache.GetAsync(
-            streamingOnly ? "streaming" : "all",
-            force,
+            streaming ? "streaming" : "all",
+            force || probeSession,
             async () =>
             {
                 var response = await _api.GetBootstrapAsync(
-                    streamingOnly ? 1 : null).ConfigureAwait(false);
+                    streaming ? 1 : null).ConfigureAwait(false);
                 if (response.Profile is { } profile)
                     _profileRepo.Cache.Put("value", profile);
                 _settingsRepo.Cache.Put("value", response.Settings);
                 _serverRepo.Cache.Put(
-                    ServerRepository.CacheKey(streamingOnly: streamingOnly),
+                    ServerRepository.CacheKey(streamingOnly: streaming),
                     response.Servers);
                 return response;
             });
@@ -74,6 +75,136 @@ public sealed class BootstrapRepository
         _serverRepo.InvalidateOlderThan(age);
         _settingsRepo.InvalidateOlderThan(age);
     }
+}
+
+// ---- AuthRepository --------------------------------------------------------
+//
+// Email + one-time-code sign-in and Google sign-in. A successful sign-in
+// stores the session token itself; the server's refusals (bad address,
+// wrong or expired code) come back as EmailLoginException with a readable
+// message.
+
+public sealed class AuthRepository
+{
+    private readonly ApexApiService _api;
+    private readonly TokenStore _tokenStore;
+    private readonly DeviceInfo _deviceInfo;
+
+    public AuthRepository(ApexApiService api, TokenStore tokenStore, DeviceInfo deviceInfo)
+    {
+        _api = api;
+        _tokenStore = tokenStore;
+        _deviceInfo = deviceInfo;
+    }
+
+    public async Task RequestLoginCodeAsync(string email)
+    {
+        var body = await DeviceBodyAsync().ConfigureAwait(false);
+        body["email"] = email.Trim().ToLowerInvariant();
+        try { await _api.RequestLoginCodeAsync(body).ConfigureAwait(false); }
+        catch (ApiServerException e) when (e.Status is >= 400 and < 500)
+        {
+            throw new EmailLoginException(e.ServerMessage ?? "Could not send a code to this address.");
+        }
+    }
+
+    /// Returns the session token, already stored.
+    public async Task<string> VerifyLoginCodeAsync(string email, string code)
+    {
+        var body = await DeviceBodyAsync().ConfigureAwait(false);
+        body["email"] = email.Trim().ToLowerInvariant();
+        body["code"] = code.Replace(" ", "").Replace("-", "").Trim();
+        VerifyLoginCodeResponse response;
+        try { response = await _api.VerifyLoginCodeAsync(body).ConfigureAwait(false); }
+        catch (ApiServerException e) when (e.Status is >= 400 and < 500)
+        {
+            throw new EmailLoginException(e.ServerMessage ?? "That code is not valid. Please check it and try again.");
+        }
+        return SaveToken(response.Token);
+    }
+
+    public async Task<string> GoogleSignInAsync(string idToken)
+    {
+        var body = await DeviceBodyAsync().ConfigureAwait(false);
+        body["id_token"] = idToken;
+        var response = await _api.GoogleSignInAsync(body).ConfigureAwait(false);
+        return SaveToken(response.Token);
+    }
+
+    private string SaveToken(string? token)
+    {
+        if (string.IsNullOrWhiteSpace(token))
+            throw new EmailLoginException("Sign-in did not complete. Please try again.");
+        _tokenStore.SaveToken(token);
+        return token;
+    }
+
+    private async Task<JsonObject> DeviceBodyAsync()
+    {
+        var deviceId = await _deviceInfo.UuidAsync().ConfigureAwait(false);
+        return new JsonObject
+        {
+            ["device_uuid"] = deviceId,
+            ["device_name"] = _deviceInfo.Name,
+            ["device_os"] = _deviceInfo.OsVersion,
+        };
+    }
+}
+
+/// A sign-in refusal whose message can be shown to the user as it is.
+public sealed class EmailLoginException : Exception
+{
+    public EmailLoginException(string message) : base(message) { }
+}
+
+// ---- ProfileRepository -----------------------------------------------------
+//
+// Holds the profile cell that BootstrapRepository primes.
+
+public sealed class ProfileRepository
+{
+    private readonly ApexApiService _api;
+
+    internal ApiCache Cache { get; } = new(ApiCache.TtlShort, disk: "profile");
+
+    public ProfileRepository(ApexApiService api)
+    {
+        _api = api;
+    }
+
+    public void Invalidate() => Cache.Invalidate();
+
+    public void InvalidateOlderThan(TimeSpan age) => Cache.InvalidateOlderThan(age);
+}
+
+// ---- ServerRepository ------------------------------------------------------
+//
+// Server lists, one cell per list (all / streaming-only), primed by
+// BootstrapRepository and refetched through the same cache.
+
+public sealed class ServerRepository
+{
+    private readonly ApexApiService _api;
+
+    internal ApiCache Cache { get; } = new(ApiCache.TtlShort, disk: "servers");
+
+    public ServerRepository(ApexApiService api)
+    {
+        _api = api;
+    }
+
+    public static string CacheKey(bool streamingOnly) => streamingOnly ? "streaming" : "all";
+
+    public Task<List<VpnServer>> FetchAsync(bool streaming = false, bool force = false)
+        => Cache.GetAsync(CacheKey(streamingOnly: streaming), force, async () =>
+        {
+            var response = await _api.ListServersAsync(streaming: streaming ? 1 : null).ConfigureAwait(false);
+            return response.Servers;
+        });
+
+    public void Invalidate() => Cache.Invalidate();
+
+    public void InvalidateOlderThan(TimeSpan age) => Cache.InvalidateOlderThan(age);
 }
 
 // ---- VpnRepository ---------------------------------------------------------

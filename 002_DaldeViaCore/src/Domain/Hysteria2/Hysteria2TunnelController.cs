@@ -139,7 +139,7 @@ namespace DaldeVia.Core.Domain.Hysteria2
             ApexLog.D("Hysteria2", "StopAsync: tunnel stopped");
         }
 
-        public (long BytesReceived, long BytesSent)? StatisticsSnapshot()
+        public (long Sent, long Received)? StatisticsSnapshot()
         {
             if (Status != TunnelStatus.Connected) return null;
             return TunAdapterStats.Read();

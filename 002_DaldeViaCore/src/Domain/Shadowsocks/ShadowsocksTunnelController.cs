@@ -163,7 +163,7 @@ public sealed class ShadowsocksTunnelController : ITunnelController
         ApexLog.D("Shadowsocks", "StopAsync: tunnel stopped");
     }
 
-    public (long DownloadBytes, long UploadBytes)? StatisticsSnapshot()
+    public (long Sent, long Received)? StatisticsSnapshot()
     {
         if (Status != TunnelStatus.Connected) return null;
         return TunAdapterStats.Read();

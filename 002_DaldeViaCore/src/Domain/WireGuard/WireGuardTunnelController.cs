@@ -122,7 +122,7 @@ namespace DaldeVia.Core.Domain.WireGuard
             ApexLog.D( "WireGuard", "StopAsync: tunnel stopped" );
         }
 
-        public (long ReceivedBytes, long SentBytes)? StatisticsSnapshot()
+        public (long Sent, long Received)? StatisticsSnapshot()
         {
             if( Status != TunnelStatus.Connected )
                 return null;
