@@ -23,7 +23,7 @@ namespace DaldeVia.App.Views;
 public sealed partial class EmailAuthPage : Page
 {
     private DaldeVia.Core.UI.RootViewModel? _root;
-    private readonly EmailAuthViewModel _vm = new EmailAuthViewModel(repository: null);
+    private readonly EmailAuthViewModel _vm = new EmailAuthViewModel(auth: null);
 
     public EmailAuthPage()
     {
@@ -46,6 +46,7 @@ public sealed partial class EmailAuthPage : Page
         EmailField.Width = 380;
         CodeField.Width = 380;
         PrimaryButton.Width = 380;
+        GoogleText.Visibility = RootViewModel.IsGoogleSignInAvailable ? Visibility.Visible : Visibility.Collapsed;
 
         Render();
     }
@@ -124,5 +125,6 @@ public sealed partial class EmailAuthPage : Page
         }
     }
 
-    private void OnVerified(string email) => _ = _root?.DidAuthenticateWithEmailAsync(email);
+    // Verified carries the session token (already stored); the root remembers the verified address.
+    private void OnVerified(string token) => _ = _root?.DidAuthenticateWithEmailAsync(_vm.Email.Trim());
 }

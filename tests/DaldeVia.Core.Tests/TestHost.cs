@@ -38,7 +38,7 @@ public static class TestHost
     public static string LastMailed(string email)
     {
         lock (Server.Store)
-            return Server.Store.Outbox.Last(l => l.Contains(email, StringComparison.OrdinalIgnoreCase)).Split(' ').Last();
+            return Server.Store.Outbox.Last(l => l.Contains(email.Trim(), StringComparison.OrdinalIgnoreCase)).Split(' ').Last();
     }
 
     /// <summary>Waits for a condition set by fire-and-forget work (e.g. RootViewModel's startup decision).</summary>
