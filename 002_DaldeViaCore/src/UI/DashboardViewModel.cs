@@ -226,6 +226,7 @@ public sealed class DashboardViewModel : BaseViewModel
 
             Servers.Clear();
             foreach (var s in boot.Servers) Servers.Add(s);
+            _defaultProtocol = boot.Settings.DefaultProtocol;
             EnsureSelection();
 
             // Stamp the epoch this render belongs to, so the NEXT epoch change (logout /
@@ -235,6 +236,12 @@ public sealed class DashboardViewModel : BaseViewModel
 
             // Post-first-paint refresh: is there anything to switch to in My configs?
             _ = RefreshPersonalConfigFlagAsync();
+
+            if (AutoConnectPending)
+            {
+                AutoConnectPending = false;
+                _ = AutoConnectOnLaunchAsync(boot.Settings);
+            }
         }
         catch (ApiUnauthorizedException)
         {
@@ -359,7 +366,29 @@ public sealed class DashboardViewModel : BaseViewModel
         }
         var protocols = SelectedServer?.Protocols ?? new List<string>();
         if (SelectedProtocol is null || !protocols.Contains(SelectedProtocol))
-            SelectedProtocol = protocols.FirstOrDefault();
+            SelectedProtocol = SelectedProtocol is null && protocols.Contains(_defaultProtocol) ? _defaultProtocol : protocols.FirstOrDefault();
+    }
+
+    /// <summary>The settings' default protocol ("auto" is no protocol, so it keeps the server's first).</summary>
+    private string _defaultProtocol = "auto";
+
+    /// <summary>Auto-connect runs once per launch, on the dashboard's first successful load.</summary>
+    internal static bool AutoConnectPending = true;
+
+    /// <summary>Auto-connect on launch: back to the last server and protocol (when the list still
+    /// has them), through the power button's own gates — a free-tier block opens Plans instead.</summary>
+    private async Task AutoConnectOnLaunchAsync(AppSettings settings)
+    {
+        if (!settings.AutoConnectEnabled || IsConnected || IsBusy) return;
+        var lastServerId = await ServiceLocator.PreferencesStore.LastServerIdAsync().ConfigureAwait(true);
+        var lastProtocol = await ServiceLocator.PreferencesStore.LastProtocolAsync().ConfigureAwait(true);
+        if (Servers.FirstOrDefault(s => s.Id == lastServerId) is { } last)
+        {
+            SelectedServer = last;
+            if (lastProtocol is not null && last.Protocols.Contains(lastProtocol)) SelectedProtocol = lastProtocol;
+        }
+        ApexLog.D("Dashboard", $"auto-connect on launch: server={SelectedServer?.Id} protocol={SelectedProtocol}");
+        await TogglePowerAsync().ConfigureAwait(true);
     }
 
     /// <summary>Selector switch between the default list and the streaming-optimized one
@@ -367,10 +396,75 @@ public sealed class DashboardViewModel : BaseViewModel
     /// Entering hosts mode also exits My configs mode; no-ops when already in the mode.</summary>
     public async Task ToggleStreamingAsync(bool streamingOnly)
     {
-        if (ShowStreamingOnly == streamingOnly) return;
+        if (ShowStreamingOnly == streamingOnly && !IsShowingPersonalConfigs) return;
         ShowStreamingOnly = streamingOnly;
         IsShowingPersonalConfigs = false;
         await ReloadServersAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>My configs mode: the account's own imported servers listed as locations
+    /// (exits the streaming / explore modes); no-ops when already in it.</summary>
+    public async Task ShowPersonalConfigsAsync()
+    {
+        if (IsShowingPersonalConfigs) return;
+        IsShowingPersonalConfigs = true;
+        ShowStreamingOnly = false;
+        IsLoadingServers = true;
+        ServerLoadError = null;
+        try
+        {
+            var configs = await _personalServerRepo.ListAsync().ConfigureAwait(true);
+            Servers.Clear();
+            foreach (var c in configs)
+            {
+                Servers.Add(new VpnServer
+                {
+                    Id = -c.Id, // kept apart from the catalog's ids
+                    Name = c.DisplayName,
+                    IpAddress = c.ServerIp,
+                    Country = "My config",
+                    CountryCode = c.CountryCode ?? "XX",
+                    ProtocolsRaw = c.ProtocolName,
+                    IsPersonalConfig = true,
+                    PersonalConfigId = c.Id,
+                });
+            }
+            HasPersonalConfigs = configs.Count > 0;
+            EnsureSelection();
+        }
+        catch (Exception ex)
+        {
+            ServerLoadError = "Could not load your configs.";
+            ApexLog.E("Dashboard", "personal config load failed", ex);
+        }
+        finally
+        {
+            IsLoadingServers = false;
+        }
+    }
+
+    /// <summary>An own config's connect: the API hands back its address and params, which become
+    /// the controller's client_config. No VPN session is opened for it.</summary>
+    private async Task<(ConnectResponse Session, PersonalServerConnectResponse Attempt)> ConnectPersonalAsync(VpnServer server)
+    {
+        var attempt = await _personalServerRepo.ConnectAsync(server.PersonalConfigId!.Value, DeviceInfo.DeviceOs).ConfigureAwait(true);
+        var config = new Dictionary<string, System.Text.Json.JsonElement>(attempt.Params)
+        {
+            ["host"] = System.Text.Json.JsonSerializer.SerializeToElement(attempt.ServerIp),
+            ["port"] = System.Text.Json.JsonSerializer.SerializeToElement(attempt.ServerPort),
+        };
+        return (new ConnectResponse { SessionId = $"personal-{attempt.AttemptId}", ClientConfig = config, ServerIp = attempt.ServerIp }, attempt);
+    }
+
+    /// <summary>Best-effort report of an own config's connect outcome (null error = success).</summary>
+    private async Task ReportPersonalResultAsync(PersonalServerConnectResponse attempt, int id, Exception? error)
+    {
+        try
+        {
+            await _personalServerRepo.ReportResultAsync(id, attempt.AttemptId, error is null,
+                error is null ? null : "tunnel_start_failed", error?.Message).ConfigureAwait(true);
+        }
+        catch (Exception ex) { ApexLog.W("Dashboard", "personal config result report failed: " + ex.Message); }
     }
 
     /// <summary>Shared by the mode toggles on both platforms: re-point the pool (and
@@ -476,10 +570,12 @@ public sealed class DashboardViewModel : BaseViewModel
         StatusMessage = null;
         LastErrorCode = null;
         ConnectResponse? session = null;
+        PersonalServerConnectResponse? attempt = null;
 
         try
         {
-            session = await _vpnRepo.ConnectAsync(server.Id, protocol).ConfigureAwait(true);
+            if (server.IsPersonalConfig) (session, attempt) = await ConnectPersonalAsync(server).ConfigureAwait(true);
+            else session = await _vpnRepo.ConnectAsync(server.Id, protocol).ConfigureAwait(true);
             _currentSessionId = session.SessionId;
             ConnectProgress = 0.5;
 
@@ -491,6 +587,7 @@ public sealed class DashboardViewModel : BaseViewModel
             _activeServer = server;
             _activeProtocol = protocol;
             StartTimer();
+            if (attempt is not null) await ReportPersonalResultAsync(attempt, server.PersonalConfigId!.Value, null).ConfigureAwait(true);
 
             // The kill switch sits in front of every tunnel except IKEv2/IPsec (User008):
             // sing-box and the WireGuard controller both add their TUN interface to the
@@ -515,7 +612,7 @@ public sealed class DashboardViewModel : BaseViewModel
 
             // Crash recovery: if this process dies while connected, the next launch closes
             // the orphaned session instead of leaving it open forever (User021).
-            await ServiceLocator.PreferencesStore.SetOpenSessionIdAsync(session.SessionId).ConfigureAwait(true);
+            if (attempt is null) await ServiceLocator.PreferencesStore.SetOpenSessionIdAsync(session.SessionId).ConfigureAwait(true);
 
             // "Connect to last server" startup memory (mirrors ProtocolManager's
             // KEY_LAST_SERVER_ID); the null-then-set ink race on Windows was fixed in
@@ -548,7 +645,8 @@ public sealed class DashboardViewModel : BaseViewModel
             // refusal above, so the dashboard can tell "tunnel broken" from "can't connect".
             RemoteLogger.Error("connect", session is null ? "connect_failed" : (protocol == "wireguard" ? "wireguard_handshake_failed" : "tunnel_start_failed"),
                 ex.Message, "DashboardViewModel.ConnectAsync", protocol, server.Id);
-            if (session is not null) await ReportLocalFailureAsync(session.SessionId).ConfigureAwait(true);
+            if (attempt is not null) await ReportPersonalResultAsync(attempt, server.PersonalConfigId!.Value, ex).ConfigureAwait(true);
+            else if (session is not null) await ReportLocalFailureAsync(session.SessionId).ConfigureAwait(true);
         }
     }
 
@@ -586,7 +684,8 @@ public sealed class DashboardViewModel : BaseViewModel
         try { if (tunnel is not null) await tunnel.StopAsync(Token).ConfigureAwait(true); }
         catch (Exception ex) { ApexLog.E("Dashboard", "local tunnel stop failed", ex); }
 
-        try { await _vpnRepo.DisconnectAsync(connected.SessionId, stats?.Item1 ?? 0, stats?.Item2 ?? 0, reason).ConfigureAwait(true); }
+        // An own config has no VPN session to close.
+        try { if (_activeServer?.IsPersonalConfig != true) await _vpnRepo.DisconnectAsync(connected.SessionId, stats?.Item1 ?? 0, stats?.Item2 ?? 0, reason).ConfigureAwait(true); }
         catch (Exception ex) { ApexLog.W("Dashboard", "server-side disconnect failed: " + ex.Message); /* Best effort, matching mobile. */ }
 
         _currentSessionId = null;
