@@ -87,6 +87,16 @@ public sealed class AccountScreen : UserControl
                 Render();
             }));
 
+        var changePwBtn = OutlinedButton("Change Password");
+        changePwBtn.Tapped += (_, _) => { _showChangePw = !_showChangePw; Render(); };
+        _root.Children.Add(changePwBtn);
+        if (_showChangePw)
+            _root.Children.Add(new ChangePasswordForm(_scale));
+
+        // Verify e-mail, set a password, change the e-mail address.
+        if (_profile is not null)
+            _root.Children.Add(new AccountRecoveryScreen(_profile, _scale));
+
         // Referral link
         _root.Children.Add(ReferralCard());
 

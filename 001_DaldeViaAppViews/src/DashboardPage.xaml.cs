@@ -7,7 +7,6 @@ using DaldeVia.Core.Data.Model;
 using DaldeVia.Core.UI;
 using DaldeVia.Core.Domain;
 using DaldeVia.Core.Domain.Notifications;
-using DaldeVia.Core.Platform;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -59,7 +58,7 @@ public sealed partial class DashboardPage : Page
                 await global::Windows.System.Launcher.LaunchUriAsync(uri);
         };
         _updateBanner.LaterClicked += () => _ = _vm.SnoozeUpdateAsync();
-        _messageCard.Clicked += () => OpenPanel(SidePanel.Messages);
+        _messageCard.Clicked += () => OpenPanel(SidePanel.Notifications);
         NotificationPoller.InAppArrived += OnInAppNotification;
 
         TopBarView.MenuRequested += (_, _) => OpenSidebar();
@@ -181,7 +180,9 @@ public sealed partial class DashboardPage : Page
         ServerError.Visibility = !loading && error != null ? Visibility.Visible : Visibility.Collapsed;
         ServerError.Text = error ?? "";
         LocationView.Visibility = !loading && error == null ? Visibility.Visible : Visibility.Collapsed;
-        if (!loading && error == null)
+        // The user's own dedicated server is not in the list: rebuilding the carousel would re-centre
+        // it on the first item and overwrite the pick, so it stays as it is until they pick another.
+        if (!loading && error == null && _vm.SelectedServer?.IsOwnDedicatedServer != true)
             LocationView.SetServers(_vm.Servers.ToList(), _vm.SelectedServer?.Id ?? -1);
 
         var protocols = _vm.SelectedServer?.Protocols ?? new List<string>();
@@ -199,6 +200,8 @@ public sealed partial class DashboardPage : Page
                 !_vm.ShowStreamingOnly && !_vm.IsShowingPersonalConfigs,
                 () => _ = _vm.ToggleStreamingAsync(false)),
         };
+        if (_vm.HasPersonalConfigs)
+            items.Add(new("My configs", _vm.IsShowingPersonalConfigs, () => _ = _vm.ShowPersonalConfigsAsync()));
         PillToggle.SetItems(items);
     }
 

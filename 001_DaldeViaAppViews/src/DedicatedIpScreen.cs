@@ -186,7 +186,7 @@ public sealed class DedicatedIpScreen : UserControl
     {
         try
         {
-            Process.Start(new ProcessStartInfo($"https://vpnshop.example{next}") { UseShellExecute = true });
+            await ServiceLocator.BillingRepository.OpenCheckoutAsync(next);
             _message = "Complete your purchase in the browser. It appears here once it clears.";
             _isError = false;
         }

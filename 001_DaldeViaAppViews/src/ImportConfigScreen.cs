@@ -47,6 +47,8 @@ public sealed class ImportConfigScreen : UserControl
     private List<PersonalServer> _servers = new();
     private bool _loading = true;
     private string? _loadError;
+    // Holds the Save button so typing can re-decide it without rebuilding the fields.
+    private readonly ContentControl _saveHost = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch };
 
     public ImportConfigScreen(double scale)
     {
@@ -86,7 +88,7 @@ public sealed class ImportConfigScreen : UserControl
         _root.Children.Add(pill);
 
         var nameField = new FloatingLabelField { Label = "e.g. My Home Server", Text = _displayName };
-        nameField.RegisterPropertyChangedCallback(FloatingLabelField.TextProperty, delegate { _displayName = nameField.Text; });
+        nameField.RegisterPropertyChangedCallback(FloatingLabelField.TextProperty, delegate { _displayName = nameField.Text; _saveHost.Content = SaveButton(); });
         _root.Children.Add(Panels.SectionCard("Name This Server", _scale, nameField));
 
         if (_tab == 0) _root.Children.Add(PasteSection());
@@ -97,7 +99,8 @@ public sealed class ImportConfigScreen : UserControl
         }
 
         if (_saveError != null) _root.Children.Add(Danger(_saveError!, 12));
-        _root.Children.Add(SaveButton());
+        _saveHost.Content = SaveButton();
+        _root.Children.Add(_saveHost);
 
         // ─── Saved personal servers, each removable ───
         _root.Children.Add(White("Saved Servers", 14, 1));
@@ -138,6 +141,7 @@ public sealed class ImportConfigScreen : UserControl
         box.TextChanged += (_, __) =>
         {
             _pastedConfig = box.Text;
+            _saveHost.Content = SaveButton();
             if (string.IsNullOrWhiteSpace(_pastedConfig)) { detected.Visibility = Visibility.Collapsed; return; }
             var method = DetectInputMethod(_pastedConfig);
             detected.Text = "Detected: " + (method == "uri" ? "share link" : method == "file_import" ? "config file" : "JSON config");
@@ -173,7 +177,7 @@ public sealed class ImportConfigScreen : UserControl
         {
             var box = new FloatingLabelField { Label = field.Label, Secure = field.Secure, Kind = field.Key == "port" ? FloatingLabelField.FieldKind.Number : FloatingLabelField.FieldKind.Text, Text = Get(field.Key) };
             var key = field.Key;
-            box.RegisterPropertyChangedCallback(FloatingLabelField.TextProperty, delegate { _fields[key] = box.Text; });
+            box.RegisterPropertyChangedCallback(FloatingLabelField.TextProperty, delegate { _fields[key] = box.Text; _saveHost.Content = SaveButton(); });
             stack.Children.Add(box);
         }
         return Panels.SectionCard(_manual.Display, _scale, stack);

@@ -249,7 +249,7 @@ public sealed class PlansScreen : UserControl
             try
             {
                 label.Text = "Opening checkout…";
-                Process.Start(new ProcessStartInfo($"https://vpn-provider.example/checkout?plan_id={variant.Id}") { UseShellExecute = true });
+                await ServiceLocator.BillingRepository.OpenCheckoutAsync($"/checkout?plan_id={variant.Id}");
                 _purchaseMessage = "Complete your purchase in the browser. Your plan activates here once it clears.";
             }
             catch { _purchaseMessage = "Could not start checkout. Please try again."; }

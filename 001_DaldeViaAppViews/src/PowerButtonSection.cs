@@ -48,6 +48,8 @@ public sealed class PowerButtonSection : UserControl
         _statusLine.FontSize = 30;
         _statusLine.Foreground = valueBrush;
         _statusLine.HorizontalAlignment = HorizontalAlignment.Center;
+        _statusLine.TextAlignment = TextAlignment.Center;
+        _statusLine.TextWrapping = TextWrapping.Wrap;
 
         _flag.Saturation = 1;
         _flag.Width = 30;
@@ -133,7 +135,8 @@ public sealed class PowerButtonSection : UserControl
             _secondRow.Visibility = Visibility.Collapsed;
         }
 
-        SetRevealed(isConnected);
+        // A refused or failed connect shows its message in the status line.
+        SetRevealed(isConnected || state is ConnectionState.Error);
     }
 
     private void SetRevealed(bool revealed)
@@ -195,6 +198,7 @@ public sealed class PowerButtonSection : UserControl
         ConnectionState.Connecting => "Connecting...",
         ConnectionState.RequestingAd => "Preparing...",
         ConnectionState.Disconnecting => "Disconnecting...",
+        ConnectionState.Error error => error.Message,
         _ => "Not Connected",
     };
 }

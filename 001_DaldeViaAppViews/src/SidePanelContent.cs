@@ -103,14 +103,14 @@ public sealed class SidePanelContent : UserControl
 
     private UIElement? BuildBody(SidePanel panel, double scale) => panel switch
     {
-        SidePanel.Home => new PlansScreen(scale, _freeTierBlocked, _introTrialExpired),
+        SidePanel.Plans => new PlansScreen(scale, _freeTierBlocked, _introTrialExpired),
         SidePanel.Account => new AccountScreen(_profile, scale, () => LogoutRequested?.Invoke(this, EventArgs.Empty)),
         SidePanel.Billing => new BillingScreen(scale),
         SidePanel.Devices => new DevicesScreen(scale),
         SidePanel.Wallet => new WalletScreen(scale),
         SidePanel.DedicatedIp => new DedicatedIpScreen(scale, server => ConnectToDedicatedServer?.Invoke(server)),
         SidePanel.Notifications => new NotificationsScreen(scale),
-        SidePanel.PrivacyPolicy => new PrivacyScreen(scale),
+        SidePanel.Privacy => new PrivacyScreen(scale),
         SidePanel.Support => new SupportScreen(scale),
         SidePanel.Settings => new SettingsScreen(scale),
         SidePanel.ImportConfig => new ImportConfigScreen(scale),
