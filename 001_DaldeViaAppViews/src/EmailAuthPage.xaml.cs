@@ -100,6 +100,13 @@ public sealed partial class EmailAuthPage : Page
         PrimarySpinner.RingColor = new SolidColorBrush(Microsoft.UI.Colors.Black);
     }
 
+    /// <summary>Shows a message from outside the form (a Google sign-in that did not complete).</summary>
+    public void ShowMessage(string message)
+    {
+        ErrorText.Text = message;
+        ErrorText.Visibility = Visibility.Visible;
+    }
+
     // -- actions --
 
     private void OnPrimaryTapped(object sender, TappedRoutedEventArgs e)

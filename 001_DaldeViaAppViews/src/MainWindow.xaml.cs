@@ -1,4 +1,9 @@
 using System;
+using System.ComponentModel;
+using DaldeVia.App.Services;
+using DaldeVia.Core.Core;
+using DaldeVia.Core.Domain;
+using DaldeVia.Core.UI;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -9,6 +14,95 @@ using Windows.Graphics;
 using WinRT.Interop;
 
 namespace DaldeVia.App.Views;
+
+/// <summary>
+/// The one window: the app background behind a Frame that follows RootViewModel.Destination.
+/// Each page is navigated with the RootViewModel as its parameter; a new SessionId re-creates
+/// the dashboard. Closing lifts the kill switch's firewall block and stops the background work.
+/// </summary>
+public sealed class MainWindow : Window
+{
+    private readonly Frame _frame = new();
+    private readonly RootViewModel _root = new();
+    private Guid _dashboardSession;
+    private bool _sessionValidated;
+    private bool _wasInBackground;
+
+    public MainWindow()
+    {
+        Title = "DaldeVia";
+        var grid = new Grid();
+        grid.Children.Add(new AppBackground());
+        grid.Children.Add(_frame);
+        Content = grid;
+
+        _root.PropertyChanged += OnRootChanged;
+        VisibilityChanged += (_, e) => { if (!e.Visible) _wasInBackground = true; };
+        Activated += OnActivated;
+        Closed += OnClosed;
+        Follow();
+    }
+
+    private void OnRootChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(RootViewModel.Destination) or nameof(RootViewModel.SessionId)) Follow();
+    }
+
+    private async void Follow()
+    {
+        switch (_root.Destination)
+        {
+            case RootDestination.Intro:
+                Show(typeof(IntroPage));
+                break;
+            case RootDestination.EmailAuth:
+                Show(typeof(EmailAuthPage));
+                break;
+            case RootDestination.GoogleAutoSignIn:
+                // The email page stays up while the browser flow runs; a failure's message lands on it.
+                var message = await _root.SignInWithGoogleAsync();
+                if (message != null && _frame.Content is EmailAuthPage emailPage) emailPage.ShowMessage(message);
+                break;
+            case RootDestination.Dashboard:
+                if (_frame.Content is not DashboardPage || _dashboardSession != _root.SessionId)
+                {
+                    _dashboardSession = _root.SessionId;
+                    _frame.Navigate(typeof(DashboardPage), _root);
+                }
+                if (!_sessionValidated)
+                {
+                    _sessionValidated = true;
+                    await _root.ValidateSessionInBackgroundAsync();
+                }
+                break;
+        }
+    }
+
+    private void Show(Type page)
+    {
+        if (_frame.Content?.GetType() != page) _frame.Navigate(page, _root);
+    }
+
+    private void OnActivated(object sender, WindowActivatedEventArgs args)
+    {
+        if (args.WindowActivationState == WindowActivationState.Deactivated || !_wasInBackground) return;
+        _wasInBackground = false;
+        // A live tunnel belongs to the dashboard that opened it: re-creating that page would
+        // leave the tunnel without its owner, so the refresh waits until nothing is connected.
+        if (ServiceLocator.Tunnels.AvailableProtocols.Any(p => ServiceLocator.Tunnels.For(p)?.Status == TunnelStatus.Connected)) return;
+        _ = _root.RefreshAfterForegroundAsync();
+    }
+
+    private void OnClosed(object sender, WindowEventArgs args)
+    {
+        // Nothing else lifts an engaged firewall block when the app exits.
+        KillSwitch.DisengageBlocking();
+        ToastPresenter.Unregister();
+        ServiceLocator.NotificationPoller?.Stop();
+        _root.PropertyChanged -= OnRootChanged;
+        _root.Dispose();
+    }
+}
 
 /// <summary>Rounded card showing the connection time and the download and upload rates.</summary>
 public sealed class ConnectedTimerCard : UserControl
