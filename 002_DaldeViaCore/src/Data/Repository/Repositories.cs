@@ -113,7 +113,7 @@ public sealed class AuthRepository
     {
         var body = await DeviceBodyAsync().ConfigureAwait(false);
         body["email"] = email.Trim().ToLowerInvariant();
-        body["code"] = code.Replace(" ", "").Replace("-", "").Trim();
+        body["code"] = AccountRepository.NormalizeCode(code);
         VerifyLoginCodeResponse response;
         try { response = await _api.VerifyLoginCodeAsync(body).ConfigureAwait(false); }
         catch (ApiServerException e) when (e.Status is >= 400 and < 500)
@@ -597,7 +597,7 @@ public sealed class AccountRepository
         return _api.ConfirmEmailChangeAsync(body);
     }
 
-    private static string NormalizeCode(string code)
+    internal static string NormalizeCode(string code)
         => code.Replace(" ", "").Replace("-", "").Trim();
 }
 
