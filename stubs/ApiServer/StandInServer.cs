@@ -734,10 +734,20 @@ internal sealed class Routes
         var protocol = Str(body, "protocol");
         var ip = Str(body, "server_ip");
         if (protocol is null || string.IsNullOrWhiteSpace(ip) || Int(body, "server_port") is not { } port) return null;
+        var fields = body["params"]?.DeepClone().AsObject() ?? new JsonObject();
+        // The credential the controllers read as client_config: WireGuard a wg-quick conf built from
+        // the form's keys, Shadowsocks the form's only cipher. The other forms already carry theirs.
+        if (protocol == "wireguard")
+            fields["conf"] = $"[Interface]\nPrivateKey = {Str(fields, "privkey")}\nAddress = {Str(fields, "ip")}\n"
+                + (Str(fields, "dns") is { } dns ? $"DNS = {dns}\n" : "")
+                + $"\n[Peer]\nPublicKey = {Str(fields, "pubkey")}\n"
+                + (Str(fields, "psk") is { } psk ? $"PresharedKey = {psk}\n" : "")
+                + $"AllowedIPs = 0.0.0.0/0, ::/0\nEndpoint = {ip}:{port}\n";
+        if (protocol == "shadowsocks") fields["method"] = "chacha20-ietf-poly1305";
         return new JsonObject
         {
             ["protocol"] = protocol, ["server_ip"] = ip, ["server_port"] = port,
-            ["params"] = body["params"]?.DeepClone() ?? new JsonObject(),
+            ["params"] = fields,
         };
     }
 

@@ -95,5 +95,23 @@ public class DashboardTests
         await vm.ToggleStreamingAsync(false);   // Explore leaves My configs
         Assert.False(vm.IsShowingPersonalConfigs);
         Assert.Contains(vm.Servers, s => s.Id == 1);
+
+        // Manual entry: the fields as ImportConfigScreen files them.
+        await ServiceLocator.PersonalServerRepository.CreateFromFormAsync("Office WG", "wireguard", "127.0.0.1", 51821,
+            new Dictionary<string, string>
+            {
+                ["server"] = "127.0.0.1", ["port"] = "51821", ["ip"] = "10.9.0.2/32", ["dns"] = "1.1.1.1",
+                ["privkey"] = "yAnz5TF+lXXJte14tji3zlMNq+hd2rYUIgJBgB3fBmk=",
+                ["pubkey"] = "xTIBA5rboUvnH4htodjb6e697QjLERt1NAB4mZqp8Dg=",
+            });
+        await vm.ShowPersonalConfigsAsync();
+        vm.SelectedServer = vm.Servers.Single(s => s.Name == "Office WG");
+        vm.SelectedProtocol = "wireguard";
+        await vm.TogglePowerAsync();
+        Assert.IsType<ConnectionState.Connected>(vm.ConnectionState);
+        lock (TestHost.Server.Store)
+            Assert.Equal("success", (string?)TestHost.Server.Store.Accounts["my.configs@example.com"].PersonalServers
+                .Single(p => (string?)p["display_name"] == "Office WG")["last_result"]);
+        await vm.TogglePowerAsync();
     }
 }
