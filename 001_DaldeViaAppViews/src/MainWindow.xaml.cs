@@ -64,7 +64,8 @@ public sealed class MainWindow : Window
                 if (message != null && _frame.Content is EmailAuthPage emailPage) emailPage.ShowMessage(message);
                 break;
             case RootDestination.Dashboard:
-                if (_frame.Content is not DashboardPage || _dashboardSession != _root.SessionId)
+                // A new session does not replace the dashboard that owns a live tunnel (see OnActivated).
+                if (_frame.Content is not DashboardPage || (_dashboardSession != _root.SessionId && !TunnelConnected))
                 {
                     _dashboardSession = _root.SessionId;
                     _frame.Navigate(typeof(DashboardPage), _root);
@@ -89,9 +90,12 @@ public sealed class MainWindow : Window
         _wasInBackground = false;
         // A live tunnel belongs to the dashboard that opened it: re-creating that page would
         // leave the tunnel without its owner, so the refresh waits until nothing is connected.
-        if (ServiceLocator.Tunnels.AvailableProtocols.Any(p => ServiceLocator.Tunnels.For(p)?.Status == TunnelStatus.Connected)) return;
+        if (TunnelConnected) return;
         _ = _root.RefreshAfterForegroundAsync();
     }
+
+    private static bool TunnelConnected =>
+        ServiceLocator.Tunnels.AvailableProtocols.Any(p => ServiceLocator.Tunnels.For(p)?.Status == TunnelStatus.Connected);
 
     private void OnClosed(object sender, WindowEventArgs args)
     {
