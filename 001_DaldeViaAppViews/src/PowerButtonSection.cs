@@ -152,7 +152,7 @@ public sealed class PowerButtonSection : UserControl
         var targetHeight = 0d;
         if (revealed)
         {
-            _statusPanel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            _statusPanel.Measure(new Size(ActualWidth, double.PositiveInfinity)); // wraps as laid out
             targetHeight = _statusPanel.DesiredSize.Height;
         }
 

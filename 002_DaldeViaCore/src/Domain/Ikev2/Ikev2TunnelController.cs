@@ -64,6 +64,7 @@ namespace DaldeVia.Core.Domain.Ikev2
                 throw new InvalidOperationException("The server sent an incomplete IKEv2 configuration.", ex);
             }
 
+            if (ct.IsCancellationRequested) Status = TunnelStatus.Failed;
             ct.ThrowIfCancellationRequested();
             ApexLog.D("Ikev2", "StartAsync: configuring the system IKEv2 connection and dialling");
             int rc = await KillSwitch.RunAsync(script, "Ikev2").ConfigureAwait(false);
