@@ -188,7 +188,18 @@ public sealed class AccountScreen : UserControl
         if (result == ContentDialogResult.Primary)
         {
             try { await ServiceLocator.AccountRepository.DeleteAccountAsync().ConfigureAwait(true); }
-            catch { /* still sign out locally */ }
+            catch
+            {
+                // The account still exists: say so and stay signed in.
+                await new ContentDialog
+                {
+                    Title = "Could not delete your account",
+                    Content = "Please check your connection and try again.",
+                    CloseButtonText = "OK",
+                    XamlRoot = XamlRoot
+                }.ShowAsync();
+                return;
+            }
             _onSignedOut();
         }
     }

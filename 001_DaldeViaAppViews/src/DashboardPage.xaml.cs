@@ -72,9 +72,9 @@ public sealed partial class DashboardPage : Page
             try
             {
                 await _vm.DisconnectAsync("user_disconnect");
-                await KillSwitch.DisengageAsync();
             }
             catch (Exception e) { ApexLog.W("Dashboard", "disconnect before sign-out failed: " + e.Message); }
+            await KillSwitch.DisengageAsync(); // whatever the disconnect did, sign-out leaves no block behind
             _root?.Logout();
         };
         PanelView.ConnectToDedicatedServer += server =>
@@ -236,7 +236,8 @@ public sealed partial class DashboardPage : Page
         Storyboard.SetTargetProperty(anim, "Opacity");
         var sb = new Storyboard();
         sb.Children.Add(anim);
-        sb.Completed += (_, _) => { if (!show) el.Visibility = Visibility.Collapsed; };
+        el.Tag = sb; // only the latest crossfade of el may collapse it
+        sb.Completed += (_, _) => { if (!show && ReferenceEquals(el.Tag, sb)) el.Visibility = Visibility.Collapsed; };
         sb.Begin();
     }
 

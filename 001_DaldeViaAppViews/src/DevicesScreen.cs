@@ -22,6 +22,7 @@ public sealed class DevicesScreen : UserControl
 
     // Session id of the row whose "Sign out" is busy (so it can show a spinner).
     private int? _revokingId;
+    private List<UserSession> _sessions = new();
 
     public DevicesScreen(double scale)
     {
@@ -48,6 +49,7 @@ public sealed class DevicesScreen : UserControl
         try
         {
             var sessions = await ServiceLocator.DevicesRepository.FetchSessionsAsync().ConfigureAwait(true);
+            _sessions = sessions;
             _rows.Children.Clear();
             if (sessions.Count == 0)
             {
@@ -132,6 +134,8 @@ public sealed class DevicesScreen : UserControl
     private async Task RevokeAsync(int sessionId)
     {
         _revokingId = sessionId;
+        _rows.Children.Clear(); // the revoked row shows its spinner in place of the link
+        foreach (var session in _sessions) _rows.Children.Add(DeviceRow(session));
         await LoadReplaceAsync(async () =>
         {
             await ServiceLocator.DevicesRepository.RevokeAsync(sessionId).ConfigureAwait(true);

@@ -81,6 +81,7 @@ public sealed class FlagImage : UserControl
             {
                 bytes = await Http.GetByteArrayAsync(FlagBaseUrl + code + ".png");
                 Cache[code] = bytes;
+                if (code != (CountryCode ?? "").ToUpperInvariant()) return; // a newer code took over meanwhile
             }
             _bytes = bytes;
             _bmp = null;
@@ -97,7 +98,9 @@ public sealed class FlagImage : UserControl
             using var ms = new InMemoryRandomAccessStream();
             await ms.WriteAsync(bytes.AsBuffer());
             ms.Seek(0);
-            _bmp = await CanvasBitmap.LoadAsync(sender, ms);
+            var bmp = await CanvasBitmap.LoadAsync(sender, ms);
+            if (bytes != _bytes) return; // a newer flag took over while this one loaded
+            _bmp = bmp;
             sender.Invalidate();
         }
         catch { /* fallback fill remains */ }

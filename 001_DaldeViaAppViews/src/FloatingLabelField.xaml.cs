@@ -31,6 +31,7 @@ public sealed class FloatingLabelField : UserControl
     private readonly TranslateTransform _labelShift = new();
 
     private TextBox? _textBox;
+    private Storyboard? _floatStoryboard;
     private PasswordBox? _passwordBox;
 
     public FloatingLabelField()
@@ -198,6 +199,7 @@ public sealed class FloatingLabelField : UserControl
 
         if (!animate)
         {
+            _floatStoryboard?.Stop(); // a finished storyboard still holds its end values over these
             _label.FontSize = toFont;
             _labelShift.Y = toY;
             return;
@@ -212,6 +214,7 @@ public sealed class FloatingLabelField : UserControl
         Storyboard.SetTargetProperty(shift, nameof(TranslateTransform.Y));
         sb.Children.Add(size);
         sb.Children.Add(shift);
+        _floatStoryboard = sb;
         sb.Begin();
     }
 

@@ -237,7 +237,7 @@ public sealed class ImportConfigScreen : UserControl
         info.Children.Add(White($"{ProtocolLabel(server.ProtocolName)} • {server.ServerIp}:{server.ServerPort}", 11, 0.5));
         var remove = new FontIcon { Glyph = "\uE74D", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 16, Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(0xCC, 0xE2, 0x4B, 0x4A)), VerticalAlignment = VerticalAlignment.Center };
         var captured = server.Id;
-        remove.Tapped += async (_, _) => { try { await ServiceLocator.PersonalServerRepository.DeleteAsync(captured).ConfigureAwait(true); } catch { } await LoadAsync().ConfigureAwait(true); };
+        remove.Tapped += async (_, _) => { try { await ServiceLocator.PersonalServerRepository.DeleteAsync(captured).ConfigureAwait(true); } catch { _saveError = "Could not remove that server."; } await LoadAsync().ConfigureAwait(true); };
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

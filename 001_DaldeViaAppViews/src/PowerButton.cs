@@ -297,9 +297,9 @@ public sealed class PowerButton : UserControl
         DrawSweepRing(ds, center, 80 * scale, 1f);
         if (RingOpacity > 0.001 && GaugeProgress > 0.0001)
         {
-            var arc = BuildArc(sender, center, 80 * scale,
+            using var arc = BuildArc(sender, center, 80 * scale,
                 (float)(-Math.PI / 2), (float)(2 * Math.PI * GaugeProgress));
-            var stroke = new CanvasStrokeStyle
+            using var stroke = new CanvasStrokeStyle
             {
                 StartCap = CanvasCapStyle.Round,
                 EndCap = CanvasCapStyle.Round,
@@ -384,7 +384,7 @@ public sealed class PowerButton : UserControl
         var start = new Vector2(
             center.X + r * (float)Math.Cos(startAngle),
             center.Y + r * (float)Math.Sin(startAngle));
-        var builder = new CanvasPathBuilder(rc);
+        using var builder = new CanvasPathBuilder(rc);
         builder.BeginFigure(start);
         builder.AddArc(center, r, r, startAngle, sweep);
         builder.EndFigure(CanvasFigureLoop.Open);

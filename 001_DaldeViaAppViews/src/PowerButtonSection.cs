@@ -38,6 +38,7 @@ public sealed class PowerButtonSection : UserControl
     private readonly PowerButton _button = new();
 
     private bool _revealed;
+    private double _revealedHeight;
 
     public PowerButtonSection()
     {
@@ -141,7 +142,7 @@ public sealed class PowerButtonSection : UserControl
 
     private void SetRevealed(bool revealed)
     {
-        if (revealed == _revealed)
+        if (revealed == _revealed && !revealed)
         {
             return;
         }
@@ -155,6 +156,8 @@ public sealed class PowerButtonSection : UserControl
             _statusPanel.Measure(new Size(ActualWidth, double.PositiveInfinity)); // wraps as laid out
             targetHeight = _statusPanel.DesiredSize.Height;
         }
+        if (targetHeight == _revealedHeight) return; // a revealed block re-measures on every update and moves only when its text does
+        _revealedHeight = targetHeight;
 
         var slideAndFade = new Storyboard();
 

@@ -37,7 +37,7 @@ public sealed class SupportScreen : UserControl
 
     // ---- Ticket list + new ticket ----
 
-    private async Task ShowTicketsAsync(string? error = null)
+    private async Task ShowTicketsAsync(string? error = null, string typedSubject = "", string typedMessage = "")
     {
         var rows = new StackPanel { Spacing = 6 * _scale };
         try
@@ -61,8 +61,8 @@ public sealed class SupportScreen : UserControl
             rows.Children.Add(White("Could not load your tickets.", 13, 0.6));
         }
 
-        var subject = new FloatingLabelField { Label = "Subject" };
-        var message = new FloatingLabelField { Label = "How can we help?" };
+        var subject = new FloatingLabelField { Label = "Subject", Text = typedSubject };
+        var message = new FloatingLabelField { Label = "How can we help?", Text = typedMessage };
         var form = new StackPanel { Spacing = 8 * _scale };
         form.Children.Add(subject);
         form.Children.Add(message);
@@ -70,7 +70,7 @@ public sealed class SupportScreen : UserControl
         {
             if (subject.Text.Trim().Length == 0 || message.Text.Trim().Length == 0)
             {
-                await ShowTicketsAsync("Add a subject and a message.");
+                await ShowTicketsAsync("Add a subject and a message.", subject.Text, message.Text);
                 return;
             }
             try
@@ -78,7 +78,7 @@ public sealed class SupportScreen : UserControl
                 await ServiceLocator.SupportRepository.CreateTicketAsync(subject.Text.Trim(), message.Text.Trim()).ConfigureAwait(true);
                 await ShowTicketsAsync();
             }
-            catch { await ShowTicketsAsync("Could not send your ticket. Please try again."); }
+            catch { await ShowTicketsAsync("Could not send your ticket. Please try again.", subject.Text, message.Text); }
         }));
 
         _root.Children.Clear();
@@ -89,7 +89,7 @@ public sealed class SupportScreen : UserControl
 
     // ---- One ticket's conversation ----
 
-    private async Task ShowTicketAsync(SupportTicket ticket, string? error = null)
+    private async Task ShowTicketAsync(SupportTicket ticket, string? error = null, string typedReply = "")
     {
         var messages = new StackPanel { Spacing = 6 * _scale };
         try
@@ -112,7 +112,7 @@ public sealed class SupportScreen : UserControl
             messages.Children.Add(White("Could not load this conversation.", 13, 0.6));
         }
 
-        var reply = new FloatingLabelField { Label = "Reply" };
+        var reply = new FloatingLabelField { Label = "Reply", Text = typedReply };
         var body = new StackPanel { Spacing = 8 * _scale };
         body.Children.Add(messages);
         body.Children.Add(reply);
@@ -124,7 +124,7 @@ public sealed class SupportScreen : UserControl
                 await ServiceLocator.SupportRepository.ReplyAsync(ticket.Id, reply.Text.Trim()).ConfigureAwait(true);
                 await ShowTicketAsync(ticket);
             }
-            catch { await ShowTicketAsync(ticket, "Could not send your reply. Please try again."); }
+            catch { await ShowTicketAsync(ticket, "Could not send your reply. Please try again.", reply.Text); }
         }));
         body.Children.Add(Button("Back to Tickets", () => ShowTicketsAsync()));
 

@@ -26,6 +26,7 @@ public sealed class NetworkMonitor : IDisposable
     private readonly string _apiBaseUrl;
     private readonly object _gate = new();
     private readonly Timer _debounceTimer;
+    private int _evaluation;
 
     public Connectivity Current { get; private set; }
     public event Action<Connectivity>? ConnectivityChanged;
@@ -49,6 +50,7 @@ public sealed class NetworkMonitor : IDisposable
 
     private async Task EvaluateAsync()
     {
+        int evaluation = Interlocked.Increment(ref _evaluation);
         // The VPN's own tunnel adapter is skipped so it does not count as connectivity.
         var local = GetBestNonTunnelConnectivityLevel();
         Connectivity next;
@@ -69,10 +71,14 @@ public sealed class NetworkMonitor : IDisposable
                 : Connectivity.BackendUnreachable;
         }
 
-        if (next == Current) return;
-        Current = next;
-        ApexLog.D(nameof(NetworkMonitor), $"connectivity -> {next}");
-        ConnectivityChanged?.Invoke(next);
+        // A newer evaluation's verdict stands over this one's, however late its probe comes back.
+        lock (_gate)
+        {
+            if (evaluation != _evaluation || next == Current) return;
+            Current = next;
+            ApexLog.D(nameof(NetworkMonitor), $"connectivity -> {next}");
+            ConnectivityChanged?.Invoke(next);
+        }
     }
 
     private static NetworkConnectivityLevel? GetBestNonTunnelConnectivityLevel()
@@ -100,7 +106,7 @@ public sealed class NetworkMonitor : IDisposable
             // Connectivity checks must use a fresh request.
             request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
             using var resp = await _http.SendAsync(request, cts.Token).ConfigureAwait(false);
-            return true;
+            return resp.IsSuccessStatusCode;
         }
         catch (Exception ex)
         {

@@ -12,7 +12,12 @@ public static class KillSwitch
     private const string Group = "DaldeVia-KillSwitch";
     private const int TimeoutMs = 20_000;
 
-    public static Task EngageAsync() => RunAsync(BuildEngageScript());
+    /// <summary>Throws when the rules could not be put in place, so no caller counts on a block that isn't there.</summary>
+    public static async Task EngageAsync()
+    {
+        int rc = await RunAsync(BuildEngageScript()).ConfigureAwait(false);
+        if (rc != 0) throw new InvalidOperationException($"Could not engage the kill switch (exit {rc}).");
+    }
 
     public static Task DisengageAsync() => RunAsync(BuildDisengageScript());
 

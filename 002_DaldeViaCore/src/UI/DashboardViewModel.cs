@@ -597,10 +597,16 @@ public sealed class DashboardViewModel : BaseViewModel
                 try
                 {
                     var settings = await _settingsRepo.FetchAsync().ConfigureAwait(true);
-                    if (settings.KillSwitchEnabled)
+                    if (settings.KillSwitchEnabled && !_killSwitchEngaged)
                     {
                         await KillSwitch.EngageAsync().ConfigureAwait(true);
                         _killSwitchEngaged = true;
+                    }
+                    else if (!settings.KillSwitchEnabled && _killSwitchEngaged)
+                    {
+                        // Turned off while a dropped session kept it engaged.
+                        await KillSwitch.DisengageAsync().ConfigureAwait(true);
+                        _killSwitchEngaged = false;
                     }
                 }
                 catch (Exception ex)
@@ -658,8 +664,10 @@ public sealed class DashboardViewModel : BaseViewModel
     /// </summary>
     private static string ConnectErrorMessage(ApiServerException e) => e.Code switch
     {
-        "premium_required" or "subscription_required" or "free_tier_country_blocked" or "intro_trial_expired"
+        "intro_trial_expired"
             => "Your 7-day free trial has ended. Choose a plan to keep connecting.",
+        "premium_required" or "subscription_required" or "free_tier_country_blocked"
+            => "Your plan doesn't include this connection. Choose a plan to keep connecting.",
         "device_limit_reached"
             => "You've reached the device limit for your plan. Disconnect another device and try again.",
         _ => e.ServerMessage ?? "Could not connect.",
@@ -867,7 +875,15 @@ public sealed class DashboardViewModel : BaseViewModel
                         // a dropped session just disconnects instead of re-dialling — the
                         // "tunnel down" notice and the game-detected auto-connect path (User005)
                         // both count on this flag being live on Windows too.
-                        var settings = await _settingsRepo.FetchAsync().ConfigureAwait(true);
+                        AppSettings settings;
+                        try { settings = await _settingsRepo.FetchAsync().ConfigureAwait(true); }
+                        catch (Exception ex)
+                        {
+                            // Without the setting there is no telling reconnect from report —
+                            // decide on the next poll, as while the network is gone.
+                            ApexLog.W("Dashboard", "health check: settings fetch failed, deferring: " + ex.Message);
+                            continue;
+                        }
                         if (!settings.AutoReconnectEnabled)
                         {
                             ApexLog.D("Dashboard", "health check: auto-reconnect is off -- surfacing the drop instead");
@@ -890,7 +906,7 @@ public sealed class DashboardViewModel : BaseViewModel
                         else
                         {
                             _reconnecting = true; // guard against concurrent reconnects racing each other
-                            _ = HandleTunnelDroppedAsync(ct);
+                            _ = HandleTunnelDroppedAsync(Token); // not ct: the teardown's StopTimer cancels that one
                         }
                     }
                 }

@@ -29,6 +29,7 @@ public sealed class PreferencesStore
 
     private readonly string _filePath;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly SemaphoreSlim _deviceUuidGate = new(1, 1);
     private Dictionary<string, JsonElement>? _cache;
 
     private PreferencesStore()
@@ -73,11 +74,17 @@ public sealed class PreferencesStore
     // --- Stable device UUID (generated once, persisted) ---
     public async Task<string> DeviceUuidAsync()
     {
-        var existing = await GetNullableStringAsync(KeyDeviceUuid).ConfigureAwait(false);
-        if (existing is not null) return existing;
-        var generated = Guid.NewGuid().ToString();
-        await SetAsync(KeyDeviceUuid, generated).ConfigureAwait(false);
-        return generated;
+        // One caller at a time from check to set, so concurrent first callers share one id.
+        await _deviceUuidGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            var existing = await GetNullableStringAsync(KeyDeviceUuid).ConfigureAwait(false);
+            if (existing is not null) return existing;
+            var generated = Guid.NewGuid().ToString();
+            await SetAsync(KeyDeviceUuid, generated).ConfigureAwait(false);
+            return generated;
+        }
+        finally { _deviceUuidGate.Release(); }
     }
 
     // --- Rating-prompt counters ---
