@@ -2,7 +2,7 @@ namespace DaldeVia.Core.Domain;
 
 // The shape the Android client's TunnelController redesign is converging on. Only the case set
 // and the pairing rules match it; how each platform populates the cases stays
-// platform-specific (Phase 3 P2).
+// platform-specific.
 public abstract record ConnectionState
 {
     protected ConnectionState() { }

@@ -220,7 +220,7 @@ public sealed class DashboardViewModel : BaseViewModel
 
             // The snooze persists a VERSION, applied now — read it BEFORE judging the
             // update, else an old snooze (keyed per version) is dead on first load and
-            // every launch re-shows the same prompt (ce0f863's known limit).
+            // every launch re-shows the same prompt.
             await LoadUpdateSnoozeAsync().ConfigureAwait(true);
             ApplyAppUpdate(boot.AppUpdate);
 
@@ -267,7 +267,7 @@ public sealed class DashboardViewModel : BaseViewModel
     /// that's a guard layer, not the authority — the server refuses the connect itself.</summary>
     private void ApplyAdsConfig(AdsConfig ads, UserProfile? profile)
     {
-        // NOT "actively in the free tier" (§4.4: its active flag lingers after an upgrade).
+        // NOT "actively in the free tier" (its active flag lingers after an upgrade).
         var freeTierUser = profile?.IsFreeTierUser ?? true;
         FreeTierBlocked = freeTierUser && !ads.IntroTrialActive;
         // The banner explains a block by the trial ENDING only when the block really
@@ -535,8 +535,8 @@ public sealed class DashboardViewModel : BaseViewModel
         // Defensive fallback: a connect with nothing selected (a stale-selection edge in
         // a rebuilt pool, User020 thread) must degrade to the first location instead of
         // dying on "Pick a server and protocol first." The visible selection resyncs too
-        // (D360 user027: the z3 Quick-Tunnel demo connected fine, but then showed "No
-        // location selected" because selection was only synced on the initial render).
+        // (a connect went through but then showed "No location selected" because selection
+        // was only synced on the initial render).
         if (SelectedServer is null && Servers.Count > 0)
         {
             SelectedServer = Servers[0];
@@ -657,8 +657,8 @@ public sealed class DashboardViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Plain-language line for a server-side connect refusal (the users/04 connect-refusal
-    /// family): the configured tier matrix raced a downgrade this app's cached profile hadn't
+    /// Plain-language line for a server-side connect refusal: the configured tier matrix
+    /// raced a downgrade this app's cached profile hadn't
     /// caught up to. The server's own English sentence is the fallback — it is still better
     /// than "Could not connect."
     /// </summary>
@@ -683,8 +683,8 @@ public sealed class DashboardViewModel : BaseViewModel
 
         // Byte counters for the session-disconnect record (bytes_sent/received, may be
         // zero) come from the ACTIVE tunnel — typed fields, not the foreach that once
-        // invoked the old 4-arg TunnelController.StopAsync against its 3-param version
-        // (severity audit batch J1). Resolved via the protocol when the instance didn't
+        // invoked the old 4-arg TunnelController.StopAsync against its 3-param version.
+        // Resolved via the protocol when the instance didn't
         // survive a restart.
         var protocol = SelectedProtocol;
         var tunnel = _activeTunnel ?? (protocol is null ? null : _tunnels.For(protocol));
@@ -843,7 +843,7 @@ public sealed class DashboardViewModel : BaseViewModel
                 if (tick % HealthCheckIntervalTicks == 0 && ConnectionState is ConnectionState.Connected && _activeTunnel is not null && !_reconnecting)
                 {
                     // Protocol-agnostic health check: every controller implements
-                    // IsHealthy() (v2 parity adoption 2 — the host no longer enumerates
+                    // IsHealthy() (the host no longer enumerates
                     // concrete controller types; adding a protocol extends no switch
                     // here). Sing-box controllers additionally self-heal inside
                     // IsHealthy. A dropped tunnel flips the ENGINE off; the IP and the
@@ -888,7 +888,7 @@ public sealed class DashboardViewModel : BaseViewModel
                         {
                             ApexLog.D("Dashboard", "health check: auto-reconnect is off -- surfacing the drop instead");
                             await DisconnectAsync("network_error").ConfigureAwait(true);
-                            // Make the drop LOUD (Mobile parity adoption 1): a silent
+                            // Make the drop LOUD: a silent
                             // disconnect with the kill switch engaged leaves users
                             // fully blocked on a live session and looks like "the app
                             // killed my internet". Say it and give the way out.
@@ -972,7 +972,7 @@ public sealed class DashboardViewModel : BaseViewModel
     private async void OnAccountEpochChanged(int epoch)
     {
         // RE-ARM CONTRACT: Root.OnAuthInvalidated recreates SERVER-scoped pages when the
-        // account identity changes (E027/F1002: logout AND a real account switch via
+        // account identity changes (logout AND a real account switch via
         // logout+login(newEmail)), and the freshly built DashboardPage subscribes to a
         // ViewModel whose LoadAsync already stamped the CURRENT epoch (the epoch emits
         // before commit, so the old teardown's LoadAsync runs mid-drain). Without this

@@ -8,7 +8,7 @@ using DaldeVia.Core.Data.Repository;
 namespace DaldeVia.Core.UI;
 
 /// <summary>
-/// Phase 3 P1 E-B: email + OTP login, ported from <c>EmailAuthViewModel</c>. Two steps sharing
+/// Email + OTP login, ported from <c>EmailAuthViewModel</c>. Two steps sharing
 /// one page: step 1 takes the email and sends a code; step 2 takes that code and
 /// verifies it for a session bearer token (reported via <see cref="Verified"/>).
 /// </summary>
@@ -89,7 +89,7 @@ public sealed class EmailAuthViewModel : BaseViewModel
         finally { IsWorking = false; }
     }
 
-    /// <summary>Phase 5 X-X1: back from the code step to entering a (possibly corrected) address.</summary>
+    /// <summary>Back from the code step to entering a (possibly corrected) address.</summary>
     public void BackToEmailStep()
     {
         if (Step != EmailAuthStep.Code) return;
@@ -130,7 +130,7 @@ public sealed class EmailAuthViewModel : BaseViewModel
         _cooldownCts = cts;
         var ct = cts.Token;
         ResendCooldown = seconds;
-        // Phase 8a H1: the loop owns its cancellation handling so it never faults unobserved.
+        // The loop owns its cancellation handling so it never faults unobserved.
         _ = RunCooldownAsync(seconds, ct);
     }
 

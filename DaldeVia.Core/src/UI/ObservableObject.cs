@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace DaldeVia.Core.UI;
 
 /// <summary>
-/// Phase 3 P3: a tiny dependency-free stand-in for MVVM Toolkit's <c>ObservableObject</c>, so the
+/// A tiny dependency-free stand-in for MVVM Toolkit's <c>ObservableObject</c>, so the
 /// ported ViewModels keep their Kotlin shape (<c>INotifyPropertyChanged</c> + one
 /// <c>SetProperty</c> helper) without taking a package.
 /// </summary>

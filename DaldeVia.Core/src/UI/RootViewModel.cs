@@ -9,7 +9,7 @@ using DaldeVia.Core.Data.Repository;
 namespace DaldeVia.Core.UI;
 
 /// <summary>
-/// Phase 3 P3: the app-root navigation decision, ported from the root of
+/// The app-root navigation decision, ported from the root of
 /// <c>NavigationGraph.kt</c>'s <c>ApexNavHost</c>. The headline correctness requirement is that a
 /// token-holding user NEVER sees the intro splash or an auth page — they go straight to
 /// <c>Dashboard</c> — while a fresh install sees the intro first and only once.
@@ -39,7 +39,7 @@ public sealed class RootViewModel : BaseViewModel
         get => _destination;
         private set => SetProperty(ref _destination, value);
     }
-    /// <summary>Phase 4 P1: bumped whenever a new authenticated session starts (login, signed-in
+    /// <summary>Bumped whenever a new authenticated session starts (login, signed-in
     /// launch, or foreground refresh) so DashboardPage can reload with fresh intent.</summary>
     private System.Guid _sessionId = System.Guid.NewGuid();
 
@@ -49,7 +49,7 @@ public sealed class RootViewModel : BaseViewModel
         private set => SetProperty(ref _sessionId, value);
     }
 
-    /// <summary>Phase 8a post-QA: the persisted manual "Continue with email" choice; when set, the
+    /// <summary>The persisted manual "Continue with email" choice; when set, the
     /// unauthenticated destination is the email auth screen.</summary>
     private string? _manualAccountEmail;
 
@@ -73,7 +73,7 @@ public sealed class RootViewModel : BaseViewModel
 
     private static RootDestination DefaultUnauthedDestination() => RootDestination.EmailAuth;
 
-    /// <summary>Phase 4 P1: observe via a method so we drop our subscription on dispose and
+    /// <summary>Observe via a method so we drop our subscription on dispose and
     /// RootViewModel is collectible.</summary>
     private void ObserveSessionLoss() => ServiceLocator.AccountEpochChanged += OnAccountEpochChanged;
 
@@ -89,7 +89,7 @@ public sealed class RootViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Phase 4 P1: on a SIGNED-IN startup, silently confirm the restored token is still valid.
+    /// On a SIGNED-IN startup, silently confirm the restored token is still valid.
     /// Confirmed-dead only on a 401 (other failures stay signed-in and are only logged); a
     /// confirmed-dead token routes back to login WITHOUT a BootstrapState.Error flash on the dashboard.
     /// </summary>
@@ -112,7 +112,7 @@ public sealed class RootViewModel : BaseViewModel
         }
     }
 
-    // Phase 5 (S7): when the window regains focus, drop the cached bootstrap and reload it with a
+    // When the window regains focus, drop the cached bootstrap and reload it with a
     // session probe, so the header target label isn't stale. A 401 routes back to login; any
     // other failure preserves the token and leaves the user in place.
     public async Task RefreshAfterForegroundAsync()
