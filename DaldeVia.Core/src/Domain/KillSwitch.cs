@@ -36,9 +36,9 @@ public static class KillSwitch
             "$ErrorActionPreference='Stop'\n" +
             "Remove-NetFirewallRule -Group '" + Group + "' -ErrorAction SilentlyContinue\n" +
             $"New-NetFirewallRule -Group '{Group}' -DisplayName 'DaldeVia App' -Direction Outbound -Action Allow -Program '{exe}' -Profile Any | Out-Null\n" +
-            "New-NetFirewallRule -Group 'DaldeVia-KillSwitch' -DisplayName 'DaldeVia Tunnel' -Direction Outbound -Action Allow -InterfaceAlias 'DaldeVia*' -Profile Any -ErrorAction SilentlyContinue | Out-Null\n" +
-            "New-NetFirewallRule -Group 'DaldeVia-KillSwitch' -DisplayName 'DaldeVia Loopback' -Direction Outbound -Action Allow -RemoteAddress 127.0.0.0/8 -Profile Any | Out-Null\n" +
-            "New-NetFirewallRule -Group 'DaldeVia-KillSwitch' -DisplayName 'DaldeVia LAN' -Direction Outbound -Action Allow -RemoteAddress LocalSubnet,10.0.0.0/8,172.16.0.0/12,192.168.0.0/16,169.254.0.0/16,224.0.0.0/4,255.255.255.255 -Profile Any | Out-Null\n" +
+            $"New-NetFirewallRule -Group '{Group}' -DisplayName 'DaldeVia Tunnel' -Direction Outbound -Action Allow -InterfaceAlias 'DaldeVia*' -Profile Any -ErrorAction SilentlyContinue | Out-Null\n" +
+            $"New-NetFirewallRule -Group '{Group}' -DisplayName 'DaldeVia Loopback' -Direction Outbound -Action Allow -RemoteAddress 127.0.0.0/8 -Profile Any | Out-Null\n" +
+            $"New-NetFirewallRule -Group '{Group}' -DisplayName 'DaldeVia LAN' -Direction Outbound -Action Allow -RemoteAddress LocalSubnet,10.0.0.0/8,172.16.0.0/12,192.168.0.0/16,169.254.0.0/16,224.0.0.0/4,255.255.255.255 -Profile Any | Out-Null\n" +
             "Set-NetFirewallProfile -Profile Domain,Private,Public -DefaultOutboundAction Block\n";
     }
 

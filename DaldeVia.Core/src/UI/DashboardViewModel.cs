@@ -634,7 +634,7 @@ public sealed class DashboardViewModel : BaseViewModel
             // Premium / subscription / device-limit — the server refused before any tunnel started.
             LastErrorCode = ex.Code;
             ConnectionState = new ConnectionState.Error(ConnectErrorMessage(ex));
-            ApexLog.E("Dashboard", "connect refused by server: " + ex.Code, null);
+            ApexLog.E("Dashboard", "connect refused by server: " + ex.Code);
             RemoteLogger.Error("connect", ex.Code ?? $"http_{ex.Status}", ex.ServerMessage,
                 "DashboardViewModel.ConnectAsync", protocol, server.Id);
             if (session is not null) await ReportLocalFailureAsync(session.SessionId).ConfigureAwait(true);
@@ -693,7 +693,7 @@ public sealed class DashboardViewModel : BaseViewModel
         catch (Exception ex) { ApexLog.E("Dashboard", "local tunnel stop failed", ex); }
 
         // An own config has no VPN session to close.
-        try { if (_activeServer?.IsPersonalConfig != true) await _vpnRepo.DisconnectAsync(connected.SessionId, stats?.Item1 ?? 0, stats?.Item2 ?? 0, reason).ConfigureAwait(true); }
+        try { if (_activeServer?.IsPersonalConfig != true) await _vpnRepo.DisconnectAsync(connected.SessionId, stats?.Sent ?? 0, stats?.Received ?? 0, reason).ConfigureAwait(true); }
         catch (Exception ex) { ApexLog.W("Dashboard", "server-side disconnect failed: " + ex.Message); /* Best effort, matching mobile. */ }
 
         _currentSessionId = null;

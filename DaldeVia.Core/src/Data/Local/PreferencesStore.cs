@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace DaldeVia.Core.Data.Local;
 
 /// <summary>
-/// Small key->JSON value store at %LOCALAPPDATA%\ApexVPN\prefs.json. Mirrors the original app's
+/// Small key->JSON value store at %LOCALAPPDATA%\DaldeVia\prefs.json. Mirrors the original app's
 /// SharedPreferences usage. All reads/writes are serialized through a gate and cache in memory.
 /// </summary>
 public sealed class PreferencesStore

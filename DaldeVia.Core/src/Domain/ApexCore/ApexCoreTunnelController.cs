@@ -103,7 +103,7 @@ namespace DaldeVia.Core.Domain.ApexCore
             {
                 string err = WireGuardNative.GetLastErrorString();
                 Status = TunnelStatus.Failed;
-                ApexLog.E("ApexCore", $"StartAsync: ACStart failed, code={rc} error={err}", null);
+                ApexLog.E("ApexCore", $"StartAsync: ACStart failed, code={rc} error={err}");
                 throw new InvalidOperationException("Could not start the ApexCore tunnel: " + err);
             }
 

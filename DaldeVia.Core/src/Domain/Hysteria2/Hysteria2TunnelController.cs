@@ -63,9 +63,7 @@ namespace DaldeVia.Core.Domain.Hysteria2
             string auth;
             try
             {
-                var kv = ReadClientConfig(config.ClientConfig);
-                host = kv.host; port = kv.port; auth = kv.auth;
-                obfsPassword = kv.obfsPassword; sni = kv.sni; insecure = kv.insecure; pinSha256 = kv.pinSha256;
+                (host, port, auth, obfsPassword, sni, insecure, pinSha256) = ReadClientConfig(config.ClientConfig);
             }
             catch (Exception ex)
             {
@@ -113,7 +111,7 @@ namespace DaldeVia.Core.Domain.Hysteria2
             {
                 string err = WireGuardNative.GetLastErrorString();
                 Status = TunnelStatus.Failed;
-                ApexLog.E("Hysteria2", $"StartAsync: HYStart failed, code={rc} error={err}", null);
+                ApexLog.E("Hysteria2", $"StartAsync: HYStart failed, code={rc} error={err}");
                 throw new InvalidOperationException("Could not start the Hysteria2 tunnel: " + err);
             }
 

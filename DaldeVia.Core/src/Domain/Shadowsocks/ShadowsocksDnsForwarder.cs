@@ -13,7 +13,7 @@ namespace DaldeVia.Core.Domain.Shadowsocks
     internal sealed class ShadowsocksDnsForwarder
     {
         private const string Upstream = "1.1.1.1";
-        private const int UpstreamPort = 53;
+        private const int DnsPort = 53;
 
         private readonly int _socksPort;
         private UdpClient? _udp;
@@ -27,7 +27,7 @@ namespace DaldeVia.Core.Domain.Shadowsocks
         /// <summary>Starts listening on 127.0.0.1:53 (UDP, the standard DNS-over-UDP transport).</summary>
         public void Start()
         {
-            _udp = new UdpClient( new IPEndPoint( IPAddress.Loopback, UpstreamPort ) );
+            _udp = new UdpClient( new IPEndPoint( IPAddress.Loopback, DnsPort ) );
             // A stray ICMP port-unreachable for one of our outgoing queries would otherwise
             // surface as a SocketException on the next ReceiveAsync; turn that off.
             try
@@ -140,7 +140,7 @@ namespace DaldeVia.Core.Domain.Shadowsocks
                 return null;
 
             var addrBytes = IPAddress.Parse( Upstream ).GetAddressBytes();
-            var connectRequest = new byte[] { 0x05, 0x01, 0x00, 0x01, addrBytes[0], addrBytes[1], addrBytes[2], addrBytes[3], 0x00, 0x35 };
+            var connectRequest = new byte[] { 0x05, 0x01, 0x00, 0x01, addrBytes[0], addrBytes[1], addrBytes[2], addrBytes[3], (byte)(DnsPort >> 8), (byte)DnsPort };
             await stream.WriteAsync( connectRequest, token ).ConfigureAwait( false );
 
             // Reply: VER REP RSV ATYP BND.ADDR BND.PORT — we don't care about the value, only that

@@ -29,7 +29,7 @@ namespace DaldeVia.Core.Domain.WireGuard
             {
                 if( _availableCache == null )
                 {
-                    _availableCache = NativeLibrary.TryLoad( "daldevia_wg_tunnel.dll", out var handle );
+                    _availableCache = NativeLibrary.TryLoad( "daldevia_wg_tunnel.dll", out _ );
                     ApexLog.D( "WireGuard", $"IsAvailable probe: {_availableCache}" );
                 }
                 return _availableCache.Value;
@@ -128,9 +128,9 @@ namespace DaldeVia.Core.Domain.WireGuard
                 return null;
             try
             {
-                if( WireGuardNative.GetStats( out var rx, out var tx ) != 0 )
+                if( WireGuardNative.GetStats( out var sent, out var received ) != 0 )
                     return null;
-                return (rx, tx);
+                return (sent, received);
             }
             catch( Exception e )
             {

@@ -182,7 +182,7 @@ public sealed class XrayTunnelController : ITunnelController
         }
 
         Status = TunnelStatus.Connected;
-        ApexLog.D("Xray", $"StartAsync: tunnel up");
+        ApexLog.D("Xray", "StartAsync: tunnel up");
     }
 
     public async Task StopAsync(CancellationToken ct = default)
@@ -251,9 +251,8 @@ public sealed class XrayTunnelController : ITunnelController
         }
 
         string host = Req("host");
-        int port;
         if (!clientConfig.TryGetValue("port", out JsonElement pv)) throw new InvalidOperationException("client_config missing required field 'port'.");
-        port = pv.GetInt32();
+        int port = pv.GetInt32();
         string uuid = Req("uuid");
         string realityPbk = Req("reality_pbk");
         string shortId = Req("short_id");

@@ -1,7 +1,3 @@
-using DaldeVia.Core.Core;
-using DaldeVia.Core.Data.Repository;
-using DaldeVia.Core.Domain.Auth;
-
 namespace DaldeVia.Core.UI;
 
 public enum EmailAuthStep
