@@ -26,7 +26,7 @@ internal sealed class ChangePasswordForm : UserControl
     private readonly Border _button = new();
     private readonly TextBlock _buttonLabel = new();
     // Black ring on the white Save button while the password change is in flight.
-    private readonly ApexSpinner _spinner = new() { Diameter = 16, Visibility = Visibility.Collapsed };
+    private readonly ApexSpinner _spinner = new() { Diameter = ApexSpinner.Inline, Visibility = Visibility.Collapsed };
     private bool _working;
 
     public ChangePasswordForm(double scale)

@@ -30,7 +30,7 @@ internal sealed class ConnectAccountForm : UserControl
     private readonly TextBlock _buttonLabel = new();
     private readonly ApexSpinner _spinner = new()
     {
-        Diameter = 16,
+        Diameter = ApexSpinner.Inline,
         Visibility = Visibility.Collapsed
     };
 

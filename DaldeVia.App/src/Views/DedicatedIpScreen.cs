@@ -46,7 +46,7 @@ public sealed class DedicatedIpScreen : UserControl
         _root.Children.Clear();
         _root.Children.Add(new ApexSpinner
         {
-            Diameter = 40,
+            Diameter = ApexSpinner.Panel,
             RingColor = new SolidColorBrush(Microsoft.UI.Colors.White),
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 40, 0, 0),

@@ -37,7 +37,7 @@ public sealed class DevicesScreen : UserControl
         _rows.Children.Clear();
         _rows.Children.Add(new ApexSpinner
         {
-            Diameter = 40,
+            Diameter = ApexSpinner.Panel,
             RingColor = new SolidColorBrush(Microsoft.UI.Colors.White),
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 20, 0, 20),
@@ -105,7 +105,7 @@ public sealed class DevicesScreen : UserControl
             {
                 var spinner = new ApexSpinner
                 {
-                    Diameter = 16,
+                    Diameter = ApexSpinner.Inline,
                     RingColor = new SolidColorBrush(Microsoft.UI.Colors.White),
                     VerticalAlignment = VerticalAlignment.Center,
                 };

@@ -159,10 +159,9 @@ public sealed class ImportConfigScreen : UserControl
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var p in Protocols)
         {
-            var captured = p;
             row.Children.Add(NetworkTag(p.Display, _manual == p, () =>
             {
-                _manual = captured; _fields.Clear(); _saveError = null; Render();
+                _manual = p; _fields.Clear(); _saveError = null; Render();
             }));
         }
         var scroll = new ScrollViewer { Content = row, HorizontalScrollMode = ScrollMode.Enabled, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollMode = ScrollMode.Disabled };
@@ -236,8 +235,7 @@ public sealed class ImportConfigScreen : UserControl
         info.Children.Add(White(server.DisplayName, 13, 1));
         info.Children.Add(White($"{ProtocolLabel(server.ProtocolName)} • {server.ServerIp}:{server.ServerPort}", 11, 0.5));
         var remove = new FontIcon { Glyph = "\uE74D", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 16, Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(0xCC, 0xE2, 0x4B, 0x4A)), VerticalAlignment = VerticalAlignment.Center };
-        var captured = server.Id;
-        remove.Tapped += async (_, _) => { try { await ServiceLocator.PersonalServerRepository.DeleteAsync(captured).ConfigureAwait(true); } catch { _saveError = "Could not remove that server."; } await LoadAsync().ConfigureAwait(true); };
+        remove.Tapped += async (_, _) => { try { await ServiceLocator.PersonalServerRepository.DeleteAsync(server.Id).ConfigureAwait(true); } catch { _saveError = "Could not remove that server."; } await LoadAsync().ConfigureAwait(true); };
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -294,7 +292,7 @@ public sealed class ImportConfigScreen : UserControl
 
     private ApexSpinner Spinner() => new()
     {
-        Diameter = 40,
+        Diameter = ApexSpinner.Panel,
         RingColor = new SolidColorBrush(Colors.White),
         HorizontalAlignment = HorizontalAlignment.Center,
         Margin = new Thickness(0, 12, 0, 12),

@@ -30,7 +30,7 @@ public sealed class NotificationsScreen : UserControl
         _rows.Children.Clear();
         _rows.Children.Add(new ApexSpinner
         {
-            Diameter = 40,
+            Diameter = ApexSpinner.Panel,
             RingColor = new SolidColorBrush(Microsoft.UI.Colors.White),
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 20, 0, 20),

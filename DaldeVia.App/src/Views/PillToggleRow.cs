@@ -64,8 +64,7 @@ public sealed class PillToggleRow : UserControl
                     : Windows.UI.Color.FromArgb(0xFF, 0xAA, 0xAA, 0xAA)),
             };
             pill.Child = text;
-            var captured = item;
-            pill.Tapped += (_, _) => captured.OnClick();
+            pill.Tapped += (_, _) => item.OnClick();
             _row.Children.Add(pill);
         }
     }

@@ -128,7 +128,7 @@ public sealed class PlansScreen : UserControl
         _root.Children.Clear();
         _root.Children.Add(new ApexSpinner
         {
-            Diameter = 40,
+            Diameter = ApexSpinner.Panel,
             RingColor = new SolidColorBrush(Colors.White),
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 40, 0, 0),

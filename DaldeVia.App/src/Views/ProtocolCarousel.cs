@@ -91,13 +91,12 @@ public sealed class ProtocolCarousel : UserControl
                         : Windows.UI.Color.FromArgb(0xFF, 0xAA, 0xAA, 0xAA)),
                 },
             };
-            var captured = protocol;
             chip.Tapped += (_, _) =>
             {
-                if (captured == _selected) return;
-                _selected = captured;
+                if (protocol == _selected) return;
+                _selected = protocol;
                 Render();
-                SelectionChanged?.Invoke(captured);
+                SelectionChanged?.Invoke(protocol);
             };
             _row.Children.Add(chip);
         }

@@ -69,8 +69,7 @@ public sealed class Sidebar : UserControl
                     Foreground = new SolidColorBrush(Color.FromArgb(0xFF, 0xD1, 0xD3, 0xD6)),
                 },
             };
-            var captured = panel;
-            row.Tapped += (_, e) => { e.Handled = true; PanelSelected?.Invoke(captured); };
+            row.Tapped += (_, e) => { e.Handled = true; PanelSelected?.Invoke(panel); };
             _root.Children.Add(row);
         }
     }

@@ -51,8 +51,7 @@ public sealed class SupportScreen : UserControl
                 var status = char.ToUpperInvariant(ticket.Status[0]) + ticket.Status[1..];
                 info.Children.Add(White(Panels.ShortDate(ticket.LastMessageAt ?? ticket.CreatedAt) is { } date ? $"{status} • {date}" : status, 12, 0.5));
                 var row = Panels.DeviceRow(_scale, info);
-                var captured = ticket;
-                row.Tapped += async (_, _) => await ShowTicketAsync(captured);
+                row.Tapped += async (_, _) => await ShowTicketAsync(ticket);
                 rows.Children.Add(row);
             }
         }

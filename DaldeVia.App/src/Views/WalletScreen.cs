@@ -113,7 +113,7 @@ public sealed class WalletScreen : UserControl
 
     private ApexSpinner Spinner(double margin = 12) => new ApexSpinner
     {
-        Diameter = 40,
+        Diameter = ApexSpinner.Panel,
         RingColor = new SolidColorBrush(Colors.White),
         HorizontalAlignment = HorizontalAlignment.Center,
         Margin = new Thickness(0, margin, 0, margin),
