@@ -24,8 +24,8 @@ public sealed class AppBackground : UserControl
 
     private readonly Grid _root = new();
     private readonly Rectangle _base = new();
-    private readonly Rectangle _radialA = new();
-    private readonly Rectangle _radialB = new();
+    private readonly Rectangle _upperLeftGlow = new();
+    private readonly Rectangle _lowerRightGlow = new();
     private readonly Image _map = new();
     private readonly Image _texture = new();
 
@@ -33,8 +33,8 @@ public sealed class AppBackground : UserControl
     {
         IsHitTestVisible = false;
         _base.Fill = new SolidColorBrush(Colors.Black);
-        _radialA.Fill = MakeRadial(Color.FromArgb(0x0F, 0xFF, 0xFF, 0xFF), MapTopOffsetFraction, MapOpacity);
-        _radialB.Fill = MakeRadial(Color.FromArgb(0x0A, 0xFF, 0xFF, 0xFF), MapWidthFraction, 0.75);
+        _upperLeftGlow.Fill = MakeRadial(Color.FromArgb(0x0F, 0xFF, 0xFF, 0xFF), 0.15, 0.2);
+        _lowerRightGlow.Fill = MakeRadial(Color.FromArgb(0x0A, 0xFF, 0xFF, 0xFF), 0.85, 0.75);
 
         _map.Opacity = MapOpacity;
         _map.Stretch = Stretch.Uniform;
@@ -50,8 +50,8 @@ public sealed class AppBackground : UserControl
         TrySetSource(_texture, "ms-appx:///Assets/c321.jpg");
 
         _root.Children.Add(_base);
-        _root.Children.Add(_radialA);
-        _root.Children.Add(_radialB);
+        _root.Children.Add(_upperLeftGlow);
+        _root.Children.Add(_lowerRightGlow);
         _root.Children.Add(_map);
         _root.Children.Add(_texture);
         Content = _root;
@@ -82,8 +82,8 @@ public sealed class AppBackground : UserControl
             return;
 
         // Radial gradient radii in px, converted to the 0-1 brush space.
-        SetRadius(_radialA, 420, w, h);
-        SetRadius(_radialB, 460, w, h);
+        SetRadius(_upperLeftGlow, 420, w, h);
+        SetRadius(_lowerRightGlow, 460, w, h);
 
         double mapW = w * MapWidthFraction;
         _map.Width = mapW;

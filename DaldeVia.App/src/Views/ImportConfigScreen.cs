@@ -214,8 +214,8 @@ public sealed class ImportConfigScreen : UserControl
                     if (keyProblem != null) { _saveError = keyProblem; _saving = false; Render(); return; }
                 }
                 var port = int.TryParse(Get("port").Trim(), out var p) ? p : DefaultPortFor(_manual);
-                var filed = _fields.Where(kv => !string.IsNullOrWhiteSpace(kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value.Trim());
-                await ServiceLocator.PersonalServerRepository.CreateFromFormAsync(_displayName, _manual.BackendValue, Get("server").Trim(), port, filed).ConfigureAwait(true);
+                var filled = _fields.Where(kv => !string.IsNullOrWhiteSpace(kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value.Trim());
+                await ServiceLocator.PersonalServerRepository.CreateFromFormAsync(_displayName, _manual.BackendValue, Get("server").Trim(), port, filled).ConfigureAwait(true);
             }
             _displayName = ""; _pastedConfig = "";
             _fields.Clear();
